@@ -179,7 +179,7 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
             {
                 // A target the jig reports as not achievable, or an outline that crosses itself,
                 // is not written back.
-                if (!myJig.Achievable || myJig.Polyline.IsPoygonSelfIntersect())
+                if (!myJig.Achievable || GeometryUtils.IsPoygonSelfIntersect(myJig.Polyline))
                 {
                     ed.WriteMessage("多义线段自交");
                 }
