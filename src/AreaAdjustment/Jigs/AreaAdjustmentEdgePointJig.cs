@@ -68,10 +68,10 @@ namespace AreaAdjustment.Jigs
             var line = new LineSegment3d(p0, p1);
 
             var pt = _isStart ? p0 : p1;
-            // The neighbour just outside the collinear run on the fixed side: the vertex before
-            // the first end-group when the start moves, the vertex after the end group when the
-            // end moves.
-            var oppPtIndex = _isStart ? (_indices1.Last() - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices : (_indices0.Last() + 1) % polyline.NumberOfVertices;
+            // The neighbour just outside the collinear run on the moving side: the vertex before
+            // the start group when the start moves, the vertex after the end group when the end
+            // moves.
+            var oppPtIndex = _isStart ? (_indices0.Last() - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices : (_indices1.Last() + 1) % polyline.NumberOfVertices;
             var oppPt = polyline.GetPoint3dAt(oppPtIndex);
             var pr = AreaAdjustmentUtils.GetPointAlongEdgeByArea(areaValue, polyline, line, pt, oppPt);
             // No point on the line gives the typed area; the polyline is left unchanged.
