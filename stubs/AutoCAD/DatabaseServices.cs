@@ -399,15 +399,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public struct DBDictionaryEntry
     {
-        internal DBDictionaryEntry(string key, ObjectId value)
+        internal DBDictionaryEntry(string key)
         {
             Key = key;
-            Value = value;
         }
 
         public string Key { get; }
-
-        public ObjectId Value { get; }
     }
 
     /// <summary>
@@ -435,7 +432,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerator<DBDictionaryEntry> GetEnumerator()
         {
-            return _entries.Select(entry => new DBDictionaryEntry(entry.Key, entry.Value)).GetEnumerator();
+            return _entries.Keys.Select(key => new DBDictionaryEntry(key)).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -79,11 +79,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         }
 
-        public static Point3d operator -(Point3d p, Vector3d v)
-        {
-            return p + v * -1;
-        }
-
         public static bool operator ==(Point3d a, Point3d b)
         {
             return a.IsEqualTo(b);
