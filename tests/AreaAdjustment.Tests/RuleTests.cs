@@ -122,13 +122,15 @@ namespace AreaAdjustment.Tests
             Assert.Equal(80, polygon.Area, 6);
         }
 
-        [Fact]
-        public void ADragThatMakesTheOutlineCrossItselfIsNotWrittenBack()
+        [Theory]
+        [InlineData("10,8", "5,-5")]
+        [InlineData("1,0", "15,5")]
+        public void ADragThatMakesTheOutlineCrossItselfIsNotWrittenBack(string pick, string drag)
         {
             var drawing = new Drawing();
             var id = drawing.AddOutline(true, CommandTests.Square);
 
-            var output = drawing.Run(AreaCommands.AreaAdjustByPoint, "10,8", "10,8", "5,-5");
+            var output = drawing.Run(AreaCommands.AreaAdjustByPoint, pick, pick, drag);
 
             Assert.Contains("多义线段自交", output);
             Assert.Equal(CommandTests.Square, Drawing.Coordinates(drawing.Get<Polyline>(id)));

@@ -22,11 +22,12 @@ namespace AreaAdjustment.Utils
         {
             Polyline polyline = GetWithoutDuplicatedPointPolyline(polygon);
             int n = polyline.NumberOfVertices;
-            // The upper bound of n - 1 leaves out the closing segment from the last vertex back to
-            // the first.
-            for (int i = 0; i < n - 1; i++)
+            // A ring whose last vertex repeats the first has n - 1 segments; otherwise the closing
+            // segment from the last vertex back to the first is the nth.
+            int segments = polyline.GetPoint2dAt(0) == polyline.GetPoint2dAt(n - 1) ? n - 1 : n;
+            for (int i = 0; i < segments; i++)
             {
-                for (int j = i + 1; j < n - 1; j++)
+                for (int j = i + 1; j < segments; j++)
                 {
                     LineSegment3d thisLine = polyline.GetLineSegmentAt(i);
                     LineSegment3d otherLine = polyline.GetLineSegmentAt(j);
@@ -41,7 +42,7 @@ namespace AreaAdjustment.Utils
                                     p == otherLine.EndPoint)
                                 {
                                     //如果两个线段只有一个交点（线段端点重合）并且线段端点的索引相邻的时候，我们认为这个线段是不属于自交
-                                    if (j == (i + 1) || j == (i - 1) || (i == 0 && j == (n - 2)))
+                                    if (j == (i + 1) || j == (i - 1) || (i == 0 && j == (segments - 1)))
                                     {
                                         continue;
                                     }
