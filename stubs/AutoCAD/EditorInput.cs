@@ -498,9 +498,20 @@ namespace Autodesk.AutoCAD.EditorInput
 
         internal PromptPointResult Result { get; private set; }
 
+        /// <summary>
+        /// Reads a point; a lone zero or negative number that the options refuse writes why and
+        /// asks again.
+        /// </summary>
         public PromptPointResult AcquirePoint(JigPromptPointOptions options)
         {
             Result = _editor.ReadPoint(options);
+            double number;
+            while (Result.Status == PromptStatus.Error && double.TryParse(Result.StringResult, NumberStyles.Float, CultureInfo.InvariantCulture, out number)
+                && (number == 0 ? options.UserInputControls.HasFlag(UserInputControls.NoZeroResponseAccepted) : number < 0 && options.UserInputControls.HasFlag(UserInputControls.NoNegativeResponseAccepted)))
+            {
+                _editor.WriteMessage(number == 0 ? "\nValue must not be zero." : "\nValue must be positive.");
+                Result = _editor.ReadPoint(options);
+            }
             return Result;
         }
     }
