@@ -68,7 +68,7 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
                 var ed = doc.Editor;
 
                 var command = new AreaAdjustmentCommand();
-                command.PickAdjustmentTarget(ed, "选定一边并选定端点，以终点来移动调整面积(未实现)");
+                command.PickAdjustmentTarget(ed, "选定一边并选定端点，以终点来移动调整面积");
                 var id = command.SelectedObjectId;
                 if (id.IsNull) return;
 
