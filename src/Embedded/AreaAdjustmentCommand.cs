@@ -87,6 +87,8 @@ namespace Embedded
             {
                 return;
             }
+            // A new outline is picked, so an earlier pick's id no longer stands.
+            _selectedObjectId = ObjectId.Null;
             while (true)
             {
                 var pointOptions = new PromptPointOptions(ResourceStrings.ReadString(88) + promptSuffix);

@@ -111,6 +111,7 @@ namespace AreaAdjustment.Jigs
                 Achievable = false;
                 return;
             }
+            Achievable = true;
             //设置基本估计的定点
             foreach (int i in StationaryIndex)
             {

@@ -80,6 +80,7 @@ namespace AreaAdjustment.Jigs
                 Achievable = false;
                 return;
             }
+            Achievable = true;
             var indies = _isStart ? _indices0 : _indices1;
             foreach (var index in indies)
             {

@@ -62,6 +62,7 @@ namespace AreaAdjustment.Jigs
                 Achievable = false;
                 return;
             }
+            Achievable = true;
             TempPoint = point.Value;
             foreach (var index in PointIndexArray)
             {

@@ -157,10 +157,10 @@ namespace AreaAdjustment.Jigs
 
             Point3d vertexPos = polyline.GetPoint3dAt(vertexIndex);
             // Walks backward, wrapping past index 0 to the last vertex, collecting neighbours that
-            // sit on the same point as vertexIndex. The condition i >= 0 never fails after the
-            // modulo, so only the break ends the loop; if every vertex coincides, it never ends.
+            // sit on the same point as vertexIndex. If every vertex coincides, the walk ends when
+            // it comes back round to vertexIndex.
             for (int i = (vertexIndex - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices;
-                i >= 0; i = (i - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices)
+                i != vertexIndex; i = (i - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices)
             {
                 Point3d pos = polyline.GetPoint3dAt(i);
                 if (pos != vertexPos)
@@ -181,10 +181,9 @@ namespace AreaAdjustment.Jigs
 
             Point3d vertexPos = polyline.GetPoint3dAt(vertexIndex);
             // Walks forward, wrapping from the last vertex to 0, collecting coincident neighbours.
-            // As with the backward walk, only the break stops it, so a polyline whose vertices all
-            // share one point loops forever.
+            // As with the backward walk, it ends at the first other point or back at vertexIndex.
             for (int i = (vertexIndex + 1) % polyline.NumberOfVertices;
-                i >= 0; i = (i + 1) % polyline.NumberOfVertices)
+                i != vertexIndex; i = (i + 1) % polyline.NumberOfVertices)
             {
                 Point3d pos = polyline.GetPoint3dAt(i);
                 if (pos != vertexPos)

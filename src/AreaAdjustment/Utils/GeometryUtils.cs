@@ -48,11 +48,15 @@ namespace AreaAdjustment.Utils
                                     }
                                 }
                             }
+                            if (polyline != polygon)
+                                polyline.Dispose();
                             return true;
                         }
                     }
                 }
             }
+            if (polyline != polygon)
+                polyline.Dispose();
             return false;
         }
 

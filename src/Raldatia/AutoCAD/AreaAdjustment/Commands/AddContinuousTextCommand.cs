@@ -92,9 +92,10 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
 
                         PromptResult pr = editor.Drag(jig);
                         // When the drag is cancelled, the transaction is disposed without a
-                        // commit, so the unplaced text is never added.
+                        // commit, so the unplaced text is never added; it is disposed here.
                         if (pr.Status != PromptStatus.OK)
                         {
+                            text.Dispose();
                             throw new ApplicationException();
                         }
 
