@@ -132,12 +132,12 @@ namespace Embedded
             // highlighted for the next step.
             if (SelectedObjectId.IsNull)
             {
-                using (var transaction2 = database.TransactionManager.StartTransaction())
+                using (var transaction = database.TransactionManager.StartTransaction())
                 {
-                    var dbObject = transaction2.GetObject(pickedId, OpenMode.ForRead);
-                    var entity2 = dbObject as Entity;
-                    entity2.Unhighlight();
-                    transaction2.Commit();
+                    var dbObject = transaction.GetObject(pickedId, OpenMode.ForRead);
+                    var entity = dbObject as Entity;
+                    entity.Unhighlight();
+                    transaction.Commit();
                 }
             }
         }
@@ -155,11 +155,11 @@ namespace Embedded
                 var pointResult = editor.GetPoint(pointOptions);
                 if (pointResult.Status == PromptStatus.OK)
                 {
-					var conversionPoint = pointResult.Value;
+					var pickedPoint = pointResult.Value;
 					// The window reaches 0.5 drawing units on each side of the point, so it is a 1
 					// x 1 square. Z is forced to 0, so the window lies in the XY plane.
-					var leftPoint = new Point3d(conversionPoint.X - 0.5, conversionPoint.Y - 0.5, 0.0);
-					var rightPoint = new Point3d(conversionPoint.X + 0.5, conversionPoint.Y + 0.5, 0.0);
+					var leftPoint = new Point3d(pickedPoint.X - 0.5, pickedPoint.Y - 0.5, 0.0);
+					var rightPoint = new Point3d(pickedPoint.X + 0.5, pickedPoint.Y + 0.5, 0.0);
 					var selectionWindow = editor.SelectCrossingWindow(leftPoint, rightPoint, filter);
 					if (selectionWindow.Status == PromptStatus.OK)
 					{
@@ -169,8 +169,7 @@ namespace Embedded
 							var objectIds = value.GetObjectIds();
 							// The first shape in the selection set that is closed and has an edge
 							// through the point wins. Any later shapes are ignored.
-							var flag = this.FindSegmentAtPoint(editor, objectIds, conversionPoint, out _selectedObjectId, out _startVertexIndex, out _endVertexIndex);
-							if (flag)
+							if (this.FindSegmentAtPoint(editor, objectIds, pickedPoint, out _selectedObjectId, out _startVertexIndex, out _endVertexIndex))
 							{
 								return;
 							}
@@ -245,7 +244,7 @@ namespace Embedded
 		{
 			startIndex = 0;
 			endIndex = 0;
-			var flag = false;
+			var found = false;
 			for (var i = 0; i < polyline.NumberOfVertices; i++)
 			{
 				Curve3d curve3d = null;
@@ -264,16 +263,14 @@ namespace Embedded
 				{
 					// IsOn uses the global geometry tolerance, so the point must lie on the edge
 					// within that tolerance. Only the first segment that matches counts.
-					flag = curve3d.IsOn(point);
-					if (flag)
+					found = curve3d.IsOn(point);
+					if (found)
 					{
 						startIndex = i;
 						endIndex = i;
-						double lengthSqrd;
-						var vector3d = point - curve3d.StartPoint;
-						lengthSqrd = vector3d.LengthSqrd;
-						var lengthSqrd2 = (point - curve3d.EndPoint).LengthSqrd;
-						if (!(lengthSqrd2 < lengthSqrd))
+						var startDistanceSqrd = (point - curve3d.StartPoint).LengthSqrd;
+						var endDistanceSqrd = (point - curve3d.EndPoint).LengthSqrd;
+						if (!(endDistanceSqrd < startDistanceSqrd))
 						{
 							break;
 						}
@@ -282,7 +279,7 @@ namespace Embedded
 					}
 				}
 			}
-			return flag;
+			return found;
 		}
 		
 		/// <summary>
@@ -294,32 +291,30 @@ namespace Embedded
 		{
 			startIndex = 0;
 			endIndex = 0;
-			var flag = false;
-			var list = new System.Collections.Generic.List<Vertex2d>();
+			var found = false;
+			var vertices = new System.Collections.Generic.List<Vertex2d>();
 			// Vertices are loaded once, in their stored order, so that positions can be looked up
 			// by index.
 			foreach (var item in polyline2d)
 			{
 				var vertexId = (ObjectId)item;
 				var vertex = transaction.GetObject(vertexId, OpenMode.ForRead) as Vertex2d;
-				list.Add(vertex);
+				vertices.Add(vertex);
 			}
-			for (var i = 0; i < list.Count; i++)
+			for (var i = 0; i < vertices.Count; i++)
 			{
-				var point3d = polyline2d.VertexPosition(list[i]);
-				var nextIndex = (i + 1) % list.Count;
-				var point3d2 = polyline2d.VertexPosition(list[nextIndex]);
-				var lineSegment3d = new Autodesk.AutoCAD.Geometry.LineSegment3d(point3d, point3d2);
-				flag = lineSegment3d.IsOn(point);
-				if (flag)
+				var startPoint = polyline2d.VertexPosition(vertices[i]);
+				var nextIndex = (i + 1) % vertices.Count;
+				var endPoint = polyline2d.VertexPosition(vertices[nextIndex]);
+				var lineSegment3d = new Autodesk.AutoCAD.Geometry.LineSegment3d(startPoint, endPoint);
+				found = lineSegment3d.IsOn(point);
+				if (found)
 				{
 					startIndex = i;
 					endIndex = i;
-					double lengthSqrd;
-					var vector3d = point - lineSegment3d.StartPoint;
-					lengthSqrd = vector3d.LengthSqrd;
-					var lengthSqrd2 = (point - lineSegment3d.EndPoint).LengthSqrd;
-					if (!(lengthSqrd2 < lengthSqrd))
+					var startDistanceSqrd = (point - lineSegment3d.StartPoint).LengthSqrd;
+					var endDistanceSqrd = (point - lineSegment3d.EndPoint).LengthSqrd;
+					if (!(endDistanceSqrd < startDistanceSqrd))
 					{
 						break;
 					}
@@ -327,7 +322,7 @@ namespace Embedded
 					break;
 				}
 			}
-			return flag;
+			return found;
 		}
 	}
 }
