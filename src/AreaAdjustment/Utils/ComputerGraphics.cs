@@ -15,7 +15,7 @@ namespace AreaAdjustment.Utils
         /// </summary>
         public static bool IsInPolygon(Point2d[] V, Point2d P, int n)
         {
-            int num = 0;
+            int windingNumber = 0;
             for (var i = 0; i < n; i++)
             {
                 if (DoubleExtensions.SmallerOrEqual(V[i].Y, P.Y, 1E-06))
@@ -26,7 +26,7 @@ namespace AreaAdjustment.Utils
                         // one. An edge crossing downward with P to its right takes one away.
                         if (DoubleExtensions.Larger(ComputerGraphics.CrossProduct(V[i], V[i + 1], P), 0.0, 1E-06))
                         {
-                            num++;
+                            windingNumber++;
                         }
                     }
                 }
@@ -34,11 +34,11 @@ namespace AreaAdjustment.Utils
                 {
                     if (DoubleExtensions.Smaller(ComputerGraphics.CrossProduct(V[i], V[i + 1], P), 0.0, 1E-06))
                     {
-                        num--;
+                        windingNumber--;
                     }
                 }
             }
-            if (num == 0)
+            if (windingNumber == 0)
             {
                 return false;
             }
@@ -61,14 +61,12 @@ namespace AreaAdjustment.Utils
         /// </summary>
         public static bool ClockWise2(Point2d[] polygon)
         {
-            var flag = false;
-            var num = 0.0;
+            var sum = 0.0;
             for (var i = 0; i < polygon.Length - 1; i++)
             {
-                num += (polygon[i + 1].X - polygon[i].X) * (polygon[i + 1].Y + polygon[i].Y);
+                sum += (polygon[i + 1].X - polygon[i].X) * (polygon[i + 1].Y + polygon[i].Y);
             }
-            flag = num > 0.0;
-            return flag;
+            return sum > 0.0;
         }
 
         /// <summary>
@@ -78,34 +76,34 @@ namespace AreaAdjustment.Utils
         /// </summary>
         public static int Convex(Point2d[] p)
         {
-            var num = 0;
-            var num2 = p.Length;
-            if (num2 < 3)
+            var turns = 0;
+            var count = p.Length;
+            if (count < 3)
             {
                 return 0;
             }
-            for (var i = 0; i < num2; i++)
+            for (var i = 0; i < count; i++)
             {
-                var j = (i + 1) % num2;
-                var k = (i + 2) % num2;
-                var num3 = ((p[j].X - p[i].X) * (p[k].Y - p[j].Y));
-                num3 -= ((p[j].Y - p[i].Y) * (p[k].X - p[j].X));
-                if (num3 < 0.0)
+                var j = (i + 1) % count;
+                var k = (i + 2) % count;
+                var cross = ((p[j].X - p[i].X) * (p[k].Y - p[j].Y));
+                cross -= ((p[j].Y - p[i].Y) * (p[k].X - p[j].X));
+                if (cross < 0.0)
                 {
                     // Bit 1 records a right turn and bit 2 a left turn. Once both are set, the
                     // result is settled.
-                    num |= 1;
+                    turns |= 1;
                 }
-                else if (num3 > 0.0)
+                else if (cross > 0.0)
                 {
-                    num |= 2;
+                    turns |= 2;
                 }
-                if (num == 3)
+                if (turns == 3)
                 {
                     return -1;
                 }
             }
-            if (num != 0)
+            if (turns != 0)
             {
                 return 1;
             }
