@@ -95,15 +95,15 @@ namespace AreaAdjustment.Jigs
 
             // The vertex before the last stationary index, which is the far end of the left
             // stationary edge.
-            int standardEndIndex = (StationaryIndex.Last() - 1 + Polyline.NumberOfVertices) % Polyline.NumberOfVertices;
-            int standardStartIndex = MovingIndex.Last() % Polyline.NumberOfVertices;
+            int previousEdgeIndex = (StationaryIndex.Last() - 1 + Polyline.NumberOfVertices) % Polyline.NumberOfVertices;
+            int nextEdgeIndex = MovingIndex.Last() % Polyline.NumberOfVertices;
             Point3d[] newKeyPointsOfBaseEdge = AreaAdjustmentUtils
                 .GetEdgePointsByArea(
                     (Polyline)Entity,
                     v,
                     StationaryIndex.Last(),
-                    standardEndIndex,
-                    standardStartIndex);
+                    previousEdgeIndex,
+                    nextEdgeIndex);
             // Exactly two key points (left end, right end) are needed; any other count marks the
             // typed area as unreachable.
             if (newKeyPointsOfBaseEdge.Length != 2)
@@ -162,8 +162,7 @@ namespace AreaAdjustment.Jigs
             // non-parallel edge ends the walk, and its vertex stays on the left stationary line.
             while (currentIndex >= 0)
             {
-                bool excludeLast = true;
-                var nonCoincidentIndices = GetPreviousMovedIndices(thisPolyline, currentIndex, excludeLast);
+                var nonCoincidentIndices = GetPreviousMovedIndices(thisPolyline, currentIndex, true);
                 var lastIndex = (nonCoincidentIndices.Last() - 1 + thisPolyline.NumberOfVertices) % thisPolyline.NumberOfVertices;
                 var lastPoint = thisPolyline.GetPoint3dAt(lastIndex);
                 var direction = pointA - lastPoint;
@@ -185,8 +184,7 @@ namespace AreaAdjustment.Jigs
             // stationary line.
             while (currentIndex >= 0)
             {
-                bool includeLast = true;
-                var nonCoincidentIndices = GetNextMovedIndices(thisPolyline, currentIndex, includeLast);
+                var nonCoincidentIndices = GetNextMovedIndices(thisPolyline, currentIndex, true);
                 var lastIndex = (nonCoincidentIndices.Last() + 1) % thisPolyline.NumberOfVertices;
                 var lastPoint = thisPolyline.GetPoint3dAt(lastIndex);
                 var direction = lastPoint - pointB;

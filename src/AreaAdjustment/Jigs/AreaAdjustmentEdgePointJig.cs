@@ -13,9 +13,9 @@ namespace AreaAdjustment.Jigs
     {
         private Autodesk.AutoCAD.DatabaseServices.Line _line;
         private bool _isStart;
-        private int[] _indices0;
-        private int[] _indices1;
-        private int[] _indices2;
+        private int[] _startIndices;
+        private int[] _endIndices;
+        private int[] _onLineIndices;
         private double[] _ratios;
 
         public AreaAdjustmentEdgePointJig(Polyline polyline, int edgeIndex, int vertexIndex) : base(polyline)
@@ -25,8 +25,7 @@ namespace AreaAdjustment.Jigs
 
         protected override SamplerStatus Sampler(JigPrompts prompts)
         {
-            var result = AcquirePoint(prompts, "\n请输入按"+ToAreaUnitChineseName(Unit) + "进行的面积值: ");
-            return result;
+            return AcquirePoint(prompts, "\n请输入按"+ToAreaUnitChineseName(Unit) + "进行的面积值: ");
         }
 
         protected override bool Update()
@@ -36,19 +35,19 @@ namespace AreaAdjustment.Jigs
             var projectPt = _line.GetClosestPointTo(TempPoint, true);
             var projectPt2 = new Autodesk.AutoCAD.Geometry.Point2d(projectPt.X, projectPt.Y);
             var polyline = Polyline;
-            var indies = _isStart ? _indices0 : _indices1;
+            var indies = _isStart ? _startIndices : _endIndices;
             foreach (var index in indies)
             {
                 polyline.SetPointAt(index, projectPt2);
             }
 
-            var p0 = _isStart ? projectPt : polyline.GetPoint3dAt(_indices0[0]);
-            var p1 = _isStart ? polyline.GetPoint3dAt(_indices1[0]) : projectPt;
-            for (int i = 0; i < _indices2.Length; i++)
+            var p0 = _isStart ? projectPt : polyline.GetPoint3dAt(_startIndices[0]);
+            var p1 = _isStart ? polyline.GetPoint3dAt(_endIndices[0]) : projectPt;
+            for (int i = 0; i < _onLineIndices.Length; i++)
             {
                 var r = _ratios[i];
                 var pt = p0 + (p1 - p0) * r;
-                polyline.SetPointAt(_indices2[i], new Autodesk.AutoCAD.Geometry.Point2d(pt.X, pt.Y));
+                polyline.SetPointAt(_onLineIndices[i], new Autodesk.AutoCAD.Geometry.Point2d(pt.X, pt.Y));
             }
 
             UpdateDynamicDimension();
@@ -63,37 +62,37 @@ namespace AreaAdjustment.Jigs
                 areaValue = MuToSqureMeter(areaValue);
             }
             var polyline = Polyline;
-            var p0 = polyline.GetPoint3dAt(_indices0[0]);
-            var p1 = polyline.GetPoint3dAt(_indices1[0]);
+            var p0 = polyline.GetPoint3dAt(_startIndices[0]);
+            var p1 = polyline.GetPoint3dAt(_endIndices[0]);
             var line = new LineSegment3d(p0, p1);
 
             var pt = _isStart ? p0 : p1;
             // The neighbour just outside the collinear run on the moving side: the vertex before
             // the start group when the start moves, the vertex after the end group when the end
             // moves.
-            var oppPtIndex = _isStart ? (_indices0.Last() - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices : (_indices1.Last() + 1) % polyline.NumberOfVertices;
+            var oppPtIndex = _isStart ? (_startIndices.Last() - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices : (_endIndices.Last() + 1) % polyline.NumberOfVertices;
             var oppPt = polyline.GetPoint3dAt(oppPtIndex);
-            var pr = AreaAdjustmentUtils.GetPointAlongEdgeByArea(areaValue, polyline, line, pt, oppPt);
+            var movedPoint = AreaAdjustmentUtils.GetPointAlongEdgeByArea(areaValue, polyline, line, pt, oppPt);
             // No point on the line gives the typed area; the polyline is left unchanged.
-            if (pr == null)
+            if (movedPoint == null)
             {
                 Achievable = false;
                 return;
             }
             Achievable = true;
-            var indies = _isStart ? _indices0 : _indices1;
+            var indies = _isStart ? _startIndices : _endIndices;
             foreach (var index in indies)
             {
-                polyline.SetPointAt(index, new Autodesk.AutoCAD.Geometry.Point2d(pr.Value.X, pr.Value.Y));
+                polyline.SetPointAt(index, new Autodesk.AutoCAD.Geometry.Point2d(movedPoint.Value.X, movedPoint.Value.Y));
             }
 
-            var pt0 = _isStart ? pr.Value : polyline.GetPoint3dAt(_indices0[0]);
-            var pt1 = _isStart ? polyline.GetPoint3dAt(_indices1[0]) : pr.Value;
-            for (int i = 0; i < _indices2.Length; i++)
+            var pt0 = _isStart ? movedPoint.Value : polyline.GetPoint3dAt(_startIndices[0]);
+            var pt1 = _isStart ? polyline.GetPoint3dAt(_endIndices[0]) : movedPoint.Value;
+            for (int i = 0; i < _onLineIndices.Length; i++)
             {
                 var r = _ratios[i];
                 var newPt = pt0 + (pt1 - pt0) * r;
-                polyline.SetPointAt(_indices2[i], new Autodesk.AutoCAD.Geometry.Point2d(newPt.X, newPt.Y));
+                polyline.SetPointAt(_onLineIndices[i], new Autodesk.AutoCAD.Geometry.Point2d(newPt.X, newPt.Y));
             }
         }
 
@@ -106,16 +105,15 @@ namespace AreaAdjustment.Jigs
             var p0 = polyline.GetPoint3dAt(edgeIndex);
             var p1 = polyline.GetPoint3dAt((edgeIndex + 1) % polyline.NumberOfVertices);
             var edgeDir = p1 - p0;
-            var indices0 = new List<int>();
-            var indices1 = new List<int>();
-            var indices2 = new List<int>();
+            var startIndices = new List<int>();
+            var endIndices = new List<int>();
+            var onLineIndices = new List<int>();
             var index = edgeIndex;
             // Walks backward while the preceding segment is parallel to the edge, collecting
             // in-between vertices; the first non-parallel step marks the start end group.
             while (index >= 0)
             {
-                var hasDupIndex = true;
-                var movedIndies = GetPreviousMovedIndices(polyline, index, hasDupIndex);
+                var movedIndies = GetPreviousMovedIndices(polyline, index, true);
                 // Adding NumberOfVertices before the modulo keeps the index non-negative when
                 // wrapping from 0.
                 var prevIndex = (movedIndies.Last() - 1 + polyline.NumberOfVertices) % polyline.NumberOfVertices;
@@ -125,12 +123,12 @@ namespace AreaAdjustment.Jigs
                 // line tests parallel regardless of how far back it lies.
                 if (currentDir.IsParallelTo(edgeDir))
                 {
-                    indices2.AddRange(movedIndies);
+                    onLineIndices.AddRange(movedIndies);
                     index = prevIndex;
                 }
                 else
                 {
-                    indices0.AddRange(movedIndies);
+                    startIndices.AddRange(movedIndies);
                     break;
                 }
             }
@@ -138,37 +136,36 @@ namespace AreaAdjustment.Jigs
             index = (edgeIndex + 1) % polyline.NumberOfVertices;
             while (index >= 0)
             {
-                var hasDupIndex = true;
-                var movedIndies = GetNextMovedIndices(polyline, index, hasDupIndex);
+                var movedIndies = GetNextMovedIndices(polyline, index, true);
                 var nextIndex = (movedIndies.Last() + 1) % polyline.NumberOfVertices;
                 var nextPt = polyline.GetPoint3dAt(nextIndex);
                 var currentDir = nextPt - p1;
                 if (currentDir.IsParallelTo(edgeDir))
                 {
-                    indices2.AddRange(movedIndies);
+                    onLineIndices.AddRange(movedIndies);
                     index = nextIndex;
                 }
                 else
                 {
-                    indices1.AddRange(movedIndies);
+                    endIndices.AddRange(movedIndies);
                     break;
                 }
             }
 
-            _indices0 = indices0.ToArray();
-            _indices1 = indices1.ToArray();
-            _indices2 = indices2.ToArray();
+            _startIndices = startIndices.ToArray();
+            _endIndices = endIndices.ToArray();
+            _onLineIndices = onLineIndices.ToArray();
 
             // The line spans the outermost collinear vertices, not the original edge, so dragging
             // stays on the full boundary line.
-            p0 = polyline.GetPoint3dAt(indices0[0]);
-            p1 = polyline.GetPoint3dAt(indices1[0]);
+            p0 = polyline.GetPoint3dAt(startIndices[0]);
+            p1 = polyline.GetPoint3dAt(endIndices[0]);
             _line = new Autodesk.AutoCAD.DatabaseServices.Line(p0, p1);
 
             var ratios = new List<double>();
             var d = p1 - p0;
             var dLength = d.Length;
-            foreach (int idx in _indices2)
+            foreach (int idx in _onLineIndices)
             {
                 var p = polyline.GetPoint3dAt(idx);
                 var length = (p - p0).Length;

@@ -33,11 +33,7 @@ namespace AreaAdjustment.Jigs
         protected override bool Update()
         {
             Polyline thisPolyline = (Polyline)Entity;
-            Point2d tempPoint;
-            {
-                Point3d tp = TempPoint;
-                tempPoint = new Point2d(tp.X, TempPoint.Y);
-            }
+            Point2d tempPoint = new Point2d(TempPoint.X, TempPoint.Y);
 
             foreach (var index in PointIndexArray)
             {

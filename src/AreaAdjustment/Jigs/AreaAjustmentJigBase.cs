@@ -119,7 +119,7 @@ namespace AreaAdjustment.Jigs
                       
             dim.UsingXAxis = false;
 
-            int result = _dimensions.Add(new DynamicDimensionData(dim, true, true));
+            _dimensions.Add(new DynamicDimensionData(dim, true, true));
 
             _dimensions[0].Focal = true;
             _dimensions[0].Editable = true;
