@@ -67,8 +67,7 @@ namespace AreaAdjustment.Utils
 
             var line = new Line3d(pt1, pt2);
 
-            var port = line.GetClosestPointTo(pt3src);
-            var proj = port.Point;
+            var proj = line.GetClosestPointTo(pt3src).Point;
 
             var pt3Bottom = proj + moveDirection.GetNormal() * pt3Height;
             return pt3Bottom;
@@ -82,7 +81,7 @@ namespace AreaAdjustment.Utils
         public static Point3d? GetPointByArea(double expectArea, Polyline selectedRegion, Point3d pt1, Point3d pt2, Point3d pt3src)
         {
             double regionArea;
-            bool success = AreaAdjustmentUtils.GetArea(selectedRegion, out regionArea);
+            AreaAdjustmentUtils.GetArea(selectedRegion, out regionArea);
             // Already at the target within 1e-6, so the corner stays where it is.
             if (regionArea.EqualsWithTolerance(expectArea, 1e-6))
             {
@@ -126,8 +125,7 @@ namespace AreaAdjustment.Utils
                         v2 *= -1;
                     }
                 }
-                var newPtr = GetPointByArea(pt1, pt2, pt3src, diffArea, v2);
-                return newPtr;
+                return GetPointByArea(pt1, pt2, pt3src, diffArea, v2);
             }
         }
 
@@ -151,19 +149,16 @@ namespace AreaAdjustment.Utils
             } while (moveIndices.Contains(prevIndex));
 
             var nextIndex = moveIndices[moveIndices.Length - 1];
-            bool exists;
             do
             {
                 nextIndex = (nextIndex + 1) % polygon.NumberOfVertices;
-                exists = moveIndices.Contains(nextIndex);
-            } while (exists);
+            } while (moveIndices.Contains(nextIndex));
 
             // Only the first selected vertex is moved. The two neighbours form the triangle base.
             Point3d pt3Source = polygon.GetPoint3dAt(moveIndices[0]);
             var pt1 = polygon.GetPoint3dAt(prevIndex);
             var pt2 = polygon.GetPoint3dAt(nextIndex);
-            var newPt = GetPointByArea(expectArea, polygon, pt1, pt2, pt3Source);
-            return newPt;
+            return GetPointByArea(expectArea, polygon, pt1, pt2, pt3Source);
         }
 
         /// <summary>
@@ -224,8 +219,7 @@ namespace AreaAdjustment.Utils
             //is it on the source segment or its extension?
             var td = GetTriangleArea(sourceSegment.StartPoint, sourceSegment.EndPoint, intersectionPt);
             var testLine = sourceSegment.GetLine();
-            var pp = testLine.GetClosestPointTo(intersectionPt);
-            var proj = pp.Point;
+            var proj = testLine.GetClosestPointTo(intersectionPt).Point;
             var vt = proj.GetVectorTo(intersectionPt);
             // True when the meeting point lies on the side the edge moves towards, so the triangle
             // to the apex shrinks.
@@ -274,7 +268,7 @@ namespace AreaAdjustment.Utils
             double area;
             // Turns the target into an area difference plus a direction. When the areas are
             // exactly equal, the edge ends come back unchanged.
-            bool success = GetArea(polygon, out area);
+            GetArea(polygon, out area);
             if (area == expectArea)
             {
                 return new[] { sourceLine.StartPoint, sourceLine.EndPoint };
@@ -306,8 +300,7 @@ namespace AreaAdjustment.Utils
             Point3d endPoint = polygon.GetPoint3dAt(nextEdgeIndex);
             var sourceLine = new LineSegment3d(startPoint, endPoint);
 
-            var endPoints = GetEdgePointsByArea(expectArea, polygon, prevLine, nextLine, sourceLine);
-            return endPoints;
+            return GetEdgePointsByArea(expectArea, polygon, prevLine, nextLine, sourceLine);
         }
 
 
@@ -365,25 +358,25 @@ namespace AreaAdjustment.Utils
         public static Point3d? GetPointAlongEdgeByArea(double expectArea, Polyline polygon, LineSegment3d sourceLine, Point3d ptOnLine, Point3d prePoint)
         {
             double area;
-            var success = AreaAdjustmentUtils.GetArea(polygon, out area);
+            AreaAdjustmentUtils.GetArea(polygon, out area);
             if (area == expectArea)
             {
                 return ptOnLine;
             }
-            bool areadecreased = false;
+            bool areaLarger = false;
             double areaDiff;
             if (expectArea > area)
             {
-                areadecreased = true;
+                areaLarger = true;
                 areaDiff = expectArea - area;
             }
             else
             {
-                areadecreased = false;
+                areaLarger = false;
                 areaDiff = area - expectArea;
             }
 
-            return GetPointAlongEdgeByArea(polygon, sourceLine, ptOnLine, prePoint, areaDiff, areadecreased);
+            return GetPointAlongEdgeByArea(polygon, sourceLine, ptOnLine, prePoint, areaDiff, areaLarger);
         }
     }
 }
