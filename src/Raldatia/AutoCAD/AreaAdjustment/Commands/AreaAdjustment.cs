@@ -115,7 +115,7 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
         /// <summary>
         /// 根据给定的类型开始绘制面积调整的多段线
         /// </summary>
-        private static Polyline DrawPolyLineWithJig(Editor ed, ObjectId id, int originalValue, int jigTargetValue, Type jigType)
+        private static Polyline DrawPolyLineWithJig(Editor ed, ObjectId id, int startVertexIndex, int endVertexIndex, Type jigType)
         {
             Polyline changedPolyline = null;
             Database db = ed.Document.Database;
@@ -145,7 +145,7 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
             }
             var oldOsmode = Application.GetSystemVariable("osmode");
             Application.SetSystemVariable("osmode", 2);
-            AreaAjustmentJigBase myJig = CreateJigToUse(jigType, changedPolyline, originalValue, jigTargetValue);
+            AreaAjustmentJigBase myJig = CreateJigToUse(jigType, changedPolyline, startVertexIndex, endVertexIndex);
             var result = ed.Drag(myJig);
             // A keyword only switches the display unit and restarts the drag. Any keyword other
             // than Mu selects Ping.
@@ -192,24 +192,24 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
             return returnValue;
         }
 
-        private static AreaAjustmentJigBase CreateJigToUse(Type jigType, Polyline changedPolyline, int originalValue, int jigTargetValue)
+        private static AreaAjustmentJigBase CreateJigToUse(Type jigType, Polyline changedPolyline, int startVertexIndex, int endVertexIndex)
         {
             AreaAjustmentJigBase jig = null;
             // An unlisted jig type gives null here.
             if (jigType == typeof(AreaAdjustmentPointJig))
             {
                 // The point jig takes only the end vertex index.
-                jig = new AreaAdjustmentPointJig(changedPolyline, jigTargetValue);
+                jig = new AreaAdjustmentPointJig(changedPolyline, endVertexIndex);
             }
             else if (jigType == typeof(AreaAdjustmentEdgeJig))
             {
                 // The edge jig takes only the start vertex index.
-                jig = new AreaAdjustmentEdgeJig(changedPolyline, originalValue);
+                jig = new AreaAdjustmentEdgeJig(changedPolyline, startVertexIndex);
             }
             else if(jigType == typeof(AreaAdjustmentEdgePointJig))
             {
                 // The edge-point jig takes both indices.
-                jig = new AreaAdjustmentEdgePointJig(changedPolyline, originalValue, jigTargetValue);
+                jig = new AreaAdjustmentEdgePointJig(changedPolyline, startVertexIndex, endVertexIndex);
             }
 
             return jig;
