@@ -57,7 +57,7 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
                 _textPrefix = preferences.TextPrefix;
 
                 // 加载上次保存的信息
-                bool suc = preferences.LoadFromDatabase(db);
+                preferences.LoadFromDatabase(db);
 
                 // The start number is only asked for when the saved number is not 1. A fresh
                 // sequence starts at 1 without a prompt.
@@ -162,14 +162,14 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
         }
 
         /// <summary>
-        /// The parameter holds the default rotation in degrees, despite its name. Negative and zero
-        /// values are allowed here.
+        /// The parameter holds the default rotation in degrees. Negative and zero values are
+        /// allowed here.
         /// </summary>
-        private static double GetUserTextRotation(Editor editor, double defaultHeight)
+        private static double GetUserTextRotation(Editor editor, double defaultRotation)
         {
             PromptDoubleOptions pdoRot = new PromptDoubleOptions(Resource.Propmt_EnterTextRotation)
             {
-                DefaultValue = defaultHeight,
+                DefaultValue = defaultRotation,
                 UseDefaultValue = true,
             };
 
@@ -197,11 +197,11 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
                 UseDefaultValue = true,
         };
 
-            PromptDoubleResult pdrRot =
+            PromptDoubleResult pdrHeight =
              editor.GetDouble(pdoHeight);
-            if (pdrRot.Status == PromptStatus.OK)
+            if (pdrHeight.Status == PromptStatus.OK)
             {
-                return pdrRot.Value;
+                return pdrHeight.Value;
             }
 
             throw new System.ApplicationException();

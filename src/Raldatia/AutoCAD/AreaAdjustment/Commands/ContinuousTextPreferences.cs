@@ -63,17 +63,17 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
                 }
 
                 Xrecord xr = null;
-                var layoutName = this.TextPrefix;
-                if (!dictionaryRoot.Contains(layoutName))
+                var entryName = this.TextPrefix;
+                if (!dictionaryRoot.Contains(entryName))
                 {
                     xr = new Xrecord();
                     dictionaryRoot.UpgradeOpen();
-                    ObjectId id = dictionaryRoot.SetAt(layoutName, xr);
+                    dictionaryRoot.SetAt(entryName, xr);
                     transaction.AddNewlyCreatedDBObject(xr, true);
                 }
                 else
                 {
-                    xr = (Xrecord)transaction.GetObject(dictionaryRoot.GetAt(layoutName), OpenMode.ForWrite);
+                    xr = (Xrecord)transaction.GetObject(dictionaryRoot.GetAt(entryName), OpenMode.ForWrite);
                 }
 
                 saveToXRecord(xr);
@@ -110,7 +110,7 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
             {
                 return;
             }
-            bool success = enumerator.MoveNext();
+            enumerator.MoveNext();
             var typedv = enumerator.Current;
             if (typedv.TypeCode == (Int16)DxfCode.ExtendedDataInteger32)
             {
@@ -127,8 +127,7 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
                     typedv = enumerator.Current;
                     if (typedv.TypeCode == (Int16)DxfCode.ExtendedDataInteger32)
                     {
-                        int number = _default_start_number;
-                        number = int.Parse(typedv.Value.ToString());
+                        int number = int.Parse(typedv.Value.ToString());
                         // A stored number below 1 is raised to 1, the same rule as in the
                         // constructor.
                         this.StartNumber = number >= _default_start_number ? number : _default_start_number;
@@ -155,14 +154,14 @@ namespace Raldatia.AutoCAD.AreaAdjustment.Commands
                     return false;
                 }
                 DBDictionary dictionaryRoot = (DBDictionary)transaction.GetObject(nod.GetAt(DICT_NAME), OpenMode.ForRead);
-                var layoutName = this.TextPrefix;
-                if (!dictionaryRoot.Contains(layoutName))
+                var entryName = this.TextPrefix;
+                if (!dictionaryRoot.Contains(entryName))
                 {
                     return false;
                 }
                 else
                 {
-                    Xrecord xr = (Xrecord)transaction.GetObject(dictionaryRoot.GetAt(layoutName), OpenMode.ForRead);
+                    Xrecord xr = (Xrecord)transaction.GetObject(dictionaryRoot.GetAt(entryName), OpenMode.ForRead);
                     loadFromXRecord(xr);
                 }
                 return true;
