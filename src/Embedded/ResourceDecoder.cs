@@ -42,10 +42,10 @@ namespace Embedded
         private static string GetAssemblyShortName(Assembly assembly)
         {
             var text = assembly.FullName;
-            var num = text.IndexOf(',');
-            if (num >= 0)
+            var commaIndex = text.IndexOf(',');
+            if (commaIndex >= 0)
             {
-                text = text.Substring(0, num);
+                text = text.Substring(0, commaIndex);
             }
             return text;
         }
@@ -60,21 +60,21 @@ namespace Embedded
             try
             {
                 var text = assembly.FullName;
-                var num = text.IndexOf("PublicKeyToken=");
-                if (num < 0)
+                var tokenIndex = text.IndexOf("PublicKeyToken=");
+                if (tokenIndex < 0)
                 {
-                    num = text.IndexOf("publickeytoken=");
+                    tokenIndex = text.IndexOf("publickeytoken=");
                 }
-                if (num < 0)
-                {
-                    return null;
-                }
-                num += 15;
-                if (text[num] == 'n' || text[num] == 'N')
+                if (tokenIndex < 0)
                 {
                     return null;
                 }
-                var s = text.Substring(num, 16);
+                tokenIndex += 15;
+                if (text[tokenIndex] == 'n' || text[tokenIndex] == 'N')
+                {
+                    return null;
+                }
+                var s = text.Substring(tokenIndex, 16);
                 var value = Int64.Parse(s, System.Globalization.NumberStyles.HexNumber);
                 var array = BitConverter.GetBytes(value);
                 Array.Reverse(array);
@@ -130,22 +130,21 @@ namespace Embedded
 
             for (var i = 1; i < 3; i++)
             {
-                var skipped = source.ReadByte();
+                source.ReadByte();
             }
             if ((flags & 2) != 0)
             {
                 var dESCryptoServiceProvider = new DESCryptoServiceProvider();
                 // After the header, the IV comes first and then the key, 8 bytes each.
                 var iv = new byte[8];
-                var ivRead = source.Read(iv, 0, 8);
+                source.Read(iv, 0, 8);
                 dESCryptoServiceProvider.IV = iv;
                 var key = new byte[8];
-                var keyRead = source.Read(key, 0, 8);
+                source.Read(key, 0, 8);
                 var keyIsEmpty = true;
-                var keyBytes = key;
-                for (var j = 0; j < keyBytes.Length; j++)
+                for (var j = 0; j < key.Length; j++)
                 {
-                    if (keyBytes[j] != 0)
+                    if (key[j] != 0)
                     {
                         keyIsEmpty = false;
                         break;
@@ -172,7 +171,6 @@ namespace Embedded
                 ResourceDecoder.decryptBuffer.Position = 0L;
                 var decryptor = dESCryptoServiceProvider.CreateDecryptor();
                 var inputBlockSize = decryptor.InputBlockSize;
-                var outputBlockSize = decryptor.OutputBlockSize;
                 var outputBlock = new byte[decryptor.OutputBlockSize];
                 var inputBlock = new byte[decryptor.InputBlockSize];
                 var position = (int)source.Position;
@@ -181,12 +179,12 @@ namespace Embedded
                 // final bytes and can strip the padding.
                 while (position + inputBlockSize < source.Length)
                 {
-                    var blockRead = source.Read(inputBlock, 0, inputBlockSize);
+                    source.Read(inputBlock, 0, inputBlockSize);
                     var count = decryptor.TransformBlock(inputBlock, 0, inputBlockSize, outputBlock, 0);
                     ResourceDecoder.decryptBuffer.Write(outputBlock, 0, count);
                     position += inputBlockSize;
                 }
-                var lastRead = source.Read(inputBlock, 0, (int)(source.Length - position));
+                source.Read(inputBlock, 0, (int)(source.Length - position));
                 transformFinalBlock = decryptor.TransformFinalBlock(inputBlock, 0, (int)(source.Length - position));
                 ResourceDecoder.decryptBuffer.Write(transformFinalBlock, 0, transformFinalBlock.Length);
                 stream = ResourceDecoder.decryptBuffer;
@@ -241,7 +239,7 @@ namespace Embedded
             }
 
             var remaining = new byte[source.Length - source.Position];
-            var remainingRead = source.Read(remaining, 0, remaining.Length);
+            source.Read(remaining, 0, remaining.Length);
 
             return remaining;
         }
